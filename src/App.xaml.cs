@@ -448,7 +448,7 @@ namespace BrireVo.Client
                     Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                     "BrireVo",
                     "Downloads");
-                return new DownloadManager(modService, apiClient, downloadPath, logCollector, null);
+                return new DownloadManager(modService, apiClient, downloadPath, logCollector, sp.GetRequiredService<IConfiguration>()["API:BaseUrl"]);
             });
             services.AddSingleton<GameSessionManager>();
 
@@ -466,15 +466,15 @@ namespace BrireVo.Client
                 string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                 Console.WriteLine("\n[" + timestamp + "] === API CONNECTION TEST ===");
 
-                string configuredUrl = Configuration["API:BaseUrl"];
+                string configuredUrl = Configuration["API:BaseUrl"] ?? HardCodedApiUrl;
                 Console.WriteLine("[" + timestamp + "] Configured URL: " + configuredUrl);
                 Log.Information("Configured URL from appsettings.json: {Url}", configuredUrl);
 
                 // This result goes only to the console. The message shown below depends on the
                 // ApiClient check alone.
-                Console.WriteLine("[" + timestamp + "] Testing hard-coded URL: " + HardCodedApiUrl);
-                Log.Information("Testing hard-coded URL: " + HardCodedApiUrl);
-                bool directResult = TestDirectHealthCheck(HardCodedApiUrl);
+                Console.WriteLine("[" + timestamp + "] Testing configured URL: " + configuredUrl);
+                Log.Information("Testing configured URL: " + configuredUrl);
+                bool directResult = TestDirectHealthCheck(configuredUrl);
                 Console.WriteLine("[" + timestamp + "] Direct URL result: " + (directResult ? "✓ SUCCESS" : "✗ FAILED"));
 
                 Console.WriteLine("[" + timestamp + "] Testing ApiClient health check...");
@@ -498,7 +498,7 @@ namespace BrireVo.Client
                         if (app.MainWindow != null)
                         {
                             MessageBox.Show(
-                                "API Bağlantı Sorunu:\n\nServer " + HardCodedApiUrl + " erişilemiyor.\n\nLütfen kontrol edin:\n• Backend server çalışıyor mu?\n• Network erişimi var mı?\n• Firewall engel koymuyor mu?\n\nUygulama devam edecek ancak giriş yapamazsınız.",
+                                "API Bağlantı Sorunu:\n\nServer " + configuredUrl + " erişilemiyor.\n\nLütfen kontrol edin:\n• Backend server çalışıyor mu?\n• Network erişimi var mı?\n• Firewall engel koymuyor mu?\n\nUygulama devam edecek ancak giriş yapamazsınız.",
                                 "API Bağlantı Hatası",
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Warning);

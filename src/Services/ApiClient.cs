@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
-using BrireVo.Client.Tabs;
 using BrireVo.Security.CertificatePinning;
 using Serilog;
 
@@ -818,7 +817,7 @@ namespace BrireVo.Client.Services
                     Log.Information("Deserialization result:");
                     Log.Information("  - apiResponse is null: {IsNull}", apiResponse == null);
                     Log.Information("  - apiResponse.Success: {Success}", apiResponse?.Success ?? false);
-                    Log.Information("  - apiResponse.Data is null: {IsNull}", apiResponse?.Data == null);
+                    Log.Information("  - apiResponse.Data is null: {IsNull}", apiResponse == null || apiResponse.Data == null);
                     Log.Information("  - apiResponse.Error: {Error}", apiResponse?.Error ?? "null");
 
                     // Deserialize returns null when the body is the JSON literal null.

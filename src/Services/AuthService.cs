@@ -132,6 +132,7 @@ public class AuthService
                     {
                         Success = true,
                         Requires2FA = true,
+                        Token = response.Data.Token,
                         UserId = response.Data.UserId,
                         Username = response.Data.User?.Username ?? username,
                         Message = "2FA verification required"
@@ -272,6 +273,35 @@ public class AuthService
     /// <summary>
     /// Restore session from stored token
     /// </summary>
+    /// <summary>
+    /// Finishes a 2FA login: the user returned by verify-login must pass the same subscription
+    /// rule as LoginAsync before the session is restored.
+    /// </summary>
+    public AuthResult CompleteTwoFactorLogin(string token, UserData user)
+    {
+        string? error = null;
+        if (user.SubscriptionStartDate == null || user.SubscriptionEndDate == null)
+        {
+            error = "User has no subscription assigned";
+        }
+        else if (DateTime.UtcNow > user.SubscriptionEndDate)
+        {
+            error = "User subscription has expired";
+        }
+
+        if (error != null)
+        {
+            Serilog.Log.Warning("2FA login blocked: {Error}", error);
+            _apiClient.ClearAuthToken();
+            OnAuthError?.Invoke(this, error);
+            return new AuthResult { Success = false, Error = error };
+        }
+
+        RestoreSession(token, user);
+        OnLoginSuccess?.Invoke(this, user);
+        return new AuthResult { Success = true, Token = token, User = user };
+    }
+
     public void RestoreSession(string token, UserData user)
     {
         // No server or subscription check is made here, and OnLoginSuccess is not raised.

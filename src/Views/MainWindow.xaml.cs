@@ -847,7 +847,7 @@ public partial class MainWindow : Window
                     Log.Information("TYPE_1 mod - using game directory: {Path}", gameDirectory);
                 }
                 
-                var success = await _downloadManager.StartDownloadAsync(modId, modDetails.ModType, gameDirectory);
+                var success = await _downloadManager.StartDownloadAsync(modId, modDetails.Name, gameDirectory);
                 
                 if (success)
                 {

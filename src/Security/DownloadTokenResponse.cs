@@ -1,0 +1,8 @@
+namespace BrireVo.Security
+{
+    public class DownloadTokenResponse
+    {
+        public string? Token { get; set; }
+        public string? ExpiresAt { get; set; }
+    }
+}

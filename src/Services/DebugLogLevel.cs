@@ -1,0 +1,11 @@
+namespace BrireVo.Client.Services
+{
+    public enum DebugLogLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error,
+        RequestResponse
+    }
+}

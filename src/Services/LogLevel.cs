@@ -1,0 +1,10 @@
+namespace BrireVo.Client.Services;
+
+public enum LogLevel
+{
+    DEBUG,
+    INFO,
+    WARNING,
+    ERROR,
+    CRITICAL
+}

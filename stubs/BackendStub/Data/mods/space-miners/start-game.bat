@@ -1,0 +1,2 @@
+@echo off
+bin\server.exe
