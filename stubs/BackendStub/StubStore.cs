@@ -83,7 +83,7 @@ public class StubCatalogue
 
 public class StubStore
 {
-    public const int ChunkSize = 512;
+    public const int ChunkSize = 128;
     public static readonly TimeSpan SessionLifetime = TimeSpan.FromHours(24);
 
     private readonly object _lock = new();

@@ -59,3 +59,27 @@ public sealed class BackendFixture : IAsyncLifetime
 
     public async Task DisposeAsync() => await Server.DisposeAsync();
 }
+
+/// <summary>
+/// A registered user with a subscription, logged in through AuthService.
+/// </summary>
+internal sealed class LoggedInUser
+{
+    public required ApiClient ApiClient { get; init; }
+    public required AuthService AuthService { get; init; }
+    public required string Username { get; init; }
+    public required string Password { get; init; }
+
+    public static async Task<LoggedInUser> CreateAsync(BackendFixture backend)
+    {
+        string username = "user" + Guid.NewGuid().ToString("N")[..8];
+        const string password = "Secret123!";
+        var apiClient = TestEnvironment.CreateApiClient(backend.Url);
+        var authService = new AuthService(apiClient);
+        Assert.True((await authService.RegisterAsync(username, username + "@example.com", password)).Success);
+        backend.Server.Store.GrantSubscription(username, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(30));
+        AuthResult login = await authService.LoginAsync(username, password);
+        Assert.True(login.Success, login.Error);
+        return new LoggedInUser { ApiClient = apiClient, AuthService = authService, Username = username, Password = password };
+    }
+}
