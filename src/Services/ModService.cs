@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using Serilog;
 
 namespace BrireVo.Client.Services
@@ -117,7 +116,6 @@ namespace BrireVo.Client.Services
         public long FileSizeBytes { get; set; }
         public string? LaunchCommand { get; set; }
 
-        [JsonIgnore]
         public double FileSizeMB => FileSizeBytes / 1024.0 / 1024.0;
     }
 }
