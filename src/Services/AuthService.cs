@@ -271,9 +271,6 @@ public class AuthService
     }
 
     /// <summary>
-    /// Restore session from stored token
-    /// </summary>
-    /// <summary>
     /// Finishes a 2FA login: the user returned by verify-login must pass the same subscription
     /// rule as LoginAsync before the session is restored.
     /// </summary>
@@ -302,6 +299,9 @@ public class AuthService
         return new AuthResult { Success = true, Token = token, User = user };
     }
 
+    /// <summary>
+    /// Restore session from stored token
+    /// </summary>
     public void RestoreSession(string token, UserData user)
     {
         // No server or subscription check is made here, and OnLoginSuccess is not raised.
