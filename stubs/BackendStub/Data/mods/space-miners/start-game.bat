@@ -1,2 +1,2 @@
 @echo off
-bin\server.exe
+server\server.exe
