@@ -187,19 +187,6 @@ public class FileJobTests
     }
 
     [Fact]
-    public void DownloadManagerWithNothingDownloading()
-    {
-        string folder = Path.Combine(TestEnvironment.NewFolder(), "Downloads");
-        var apiClient = TestEnvironment.CreateApiClient("http://127.0.0.1:9");
-        var manager = new DownloadManager(new ModService(apiClient), apiClient, folder, null, "http://127.0.0.1:9");
-
-        Assert.True(Directory.Exists(folder));
-        Assert.Empty(manager.GetActiveDownloads());
-        Assert.Null(manager.GetProgress(42));
-        Assert.False(manager.CancelDownload(42));
-    }
-
-    [Fact]
     public async Task Type1GameWatcherCopiesTheModWhenTheGameStarts()
     {
         string processName = "brv" + Guid.NewGuid().ToString("N")[..8];

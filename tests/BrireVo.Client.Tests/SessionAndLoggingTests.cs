@@ -1,3 +1,4 @@
+using System.Reflection;
 using BrireVo.Client.Services;
 using BrireVo.Core.Models;
 using Xunit;
@@ -88,6 +89,50 @@ public class SessionAndLoggingTests : IClassFixture<BackendFixture>
         Assert.True(expected.Length > BackendStub.StubStore.ChunkSize);
         Assert.Equal(expected, File.ReadAllBytes(result.FilePath!));
         Assert.Equal(expected.Length, result.FileSize);
+    }
+
+    [Fact]
+    public async Task DownloadManagerSavesExtractsAndReportsDownloads()
+    {
+        var user = await LoggedInUser.CreateAsync(_backend);
+        string folder = TestEnvironment.NewFolder();
+        var manager = new DownloadManager(new ModService(user.ApiClient), user.ApiClient, folder, new DebugLogCollector(), _backend.Url);
+        var completed = new List<DownloadCompletedEventArgs>();
+        var errors = new List<DownloadErrorEventArgs>();
+        manager.OnDownloadCompleted += (_, e) => completed.Add(e);
+        manager.OnDownloadError += (_, e) => errors.Add(e);
+
+        // What StartDownloadAsync does for the task, whose body shows a WPF message box.
+        async Task Download(int modId, string modName)
+        {
+            Type taskType = typeof(DownloadManager).GetNestedType("DownloadTask", BindingFlags.NonPublic)!;
+            object task = Activator.CreateInstance(taskType)!;
+            taskType.GetProperty("ModId")!.SetValue(task, modId);
+            taskType.GetProperty("ModName")!.SetValue(task, modName);
+            taskType.GetProperty("Status")!.SetValue(task, DownloadStatus.Downloading);
+            taskType.GetProperty("StartTime")!.SetValue(task, DateTime.Now);
+            taskType.GetProperty("CancellationTokenSource")!.SetValue(task, new CancellationTokenSource());
+            taskType.GetProperty("DownloadPath")!.SetValue(task, folder);
+            var activeTasks = (System.Collections.IDictionary)typeof(DownloadManager).GetField("_activeTasks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(manager)!;
+            activeTasks[modId] = task;
+            await (Task)typeof(DownloadManager).GetMethod("DownloadSingleFileAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(manager, new[] { task })!;
+        }
+
+        await Download(1, "Realistic Graphics Pack");
+        await Download(3, "Space Miners");
+        await Download(999, "Unknown");
+
+        string saved = Path.Combine(folder, "Realistic Graphics Pack.zip");
+        Assert.Equal(_backend.Server.Store.GetZip("realistic-graphics"), File.ReadAllBytes(saved));
+        Assert.Equal(saved, completed[0].FilePath);
+        Assert.Contains(_backend.Server.Store.DownloadLogs, log => log.ModId == 1 && log.FileSize == new FileInfo(saved).Length);
+        string game = Directory.GetDirectories(folder, "Space Miners_*").Single();
+        Assert.Equal(game, completed[1].FilePath);
+        Assert.True(File.Exists(Path.Combine(game, "start-game.bat")));
+        Assert.False(File.Exists(Path.Combine(folder, "Space Miners.zip")));
+        Assert.Equal(2, completed.Count);
+        Assert.Equal(999, errors.Single().ModId);
+        Assert.Empty(manager.GetActiveDownloads());
     }
 
     private sealed class StubSessionProbe
