@@ -90,10 +90,8 @@ namespace BrireVo.Client.Services
                     CertificatePinningConfig.GetCertificatesForEnvironment(isProduction: false),
                     strictMode);
 
-                Log.Debug("Certificate pinning configured but no valid certificates - using default validation");
-
-                // No custom callback: the default system validation is used
-                handler.ServerCertificateCustomValidationCallback = null;
+                // The validator keeps the system's own checks and adds the pins on top of them.
+                handler.ServerCertificateCustomValidationCallback = validator.ValidateCertificate;
             }
             else
             {
@@ -582,7 +580,7 @@ namespace BrireVo.Client.Services
                         }
 
                         // Get response with headers first
-                        var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+                        using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                         response.EnsureSuccessStatusCode();
 
                         // Get content length for percentage calculation

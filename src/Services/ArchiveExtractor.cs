@@ -161,8 +161,9 @@ public class ArchiveExtractor
     /// </summary>
     public async Task<string?> FindExecutableAsync(string extractPath, string launchCommand)
     {
-        // Tries the direct path, then the first recursive filename match, then a file whose parent
-        // folder matches. Returns null, never throws, when nothing matches or on error.
+        // Tries the direct path, then a recursive filename match (the only one, or the first when
+        // the command names no folder), then a file whose parent folder matches. Returns null,
+        // never throws, when nothing matches or on error.
         try
         {
             LogToAll($"[EXTRACT] Looking for executable: {launchCommand}", DebugLogLevel.Info);
@@ -203,11 +204,11 @@ public class ArchiveExtractor
                 try
                 {
                     // The file name is used as a search pattern, so any * or ? in it acts as a
-                    // wildcard. Match order is not guaranteed, so with duplicate names the chosen
-                    // file can vary.
+                    // wildcard. Match order is not guaranteed, so when several files share the
+                    // name and the command names their folder, step 4 chooses among them.
                     var foundFiles = Directory.GetFiles(extractPath, targetFileName, SearchOption.AllDirectories);
                     
-                    if (foundFiles.Length > 0)
+                    if (foundFiles.Length == 1 || (foundFiles.Length > 1 && !normalizedCommand.Contains(Path.DirectorySeparatorChar)))
                     {
                         Serilog.Log.Information("[EXTRACT] ✓ Found {FileCount} match(es) via recursive search", foundFiles.Length);
                         foreach (var file in foundFiles)

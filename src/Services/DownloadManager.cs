@@ -47,7 +47,7 @@ namespace BrireVo.Client.Services
             _modService = modService;
             _apiClient = apiClient;
             _downloadDirectory = downloadDirectory;
-            _baseUrl = baseUrl ?? "http://203.0.113.10:3000";
+            _baseUrl = baseUrl ?? "https://203.0.113.10:3000";
             _activeTasks = new ConcurrentDictionary<int, DownloadTask>();
             _httpClient = new HttpClient();
             _debugLogCollector = debugLogCollector;
@@ -133,7 +133,11 @@ namespace BrireVo.Client.Services
                     DownloadPath = downloadPath
                 };
 
-                _activeTasks.TryAdd(modId, downloadTask);
+                if (!_activeTasks.TryAdd(modId, downloadTask))
+                {
+                    Log.Warning("Mod {ModId} is already being downloaded", modId);
+                    return false;
+                }
 
                 _ = Task.Run(() => DownloadSingleFileAsync(downloadTask));
 
@@ -193,14 +197,14 @@ namespace BrireVo.Client.Services
                 // Use %TEMP% for the temporary download
                 string tempEncryptedFile = Path.Combine(Path.GetTempPath(), $"mod_{task.ModId}.enc");
                 string endpoint = $"/api/mods/{task.ModId}/download";
-                var (fileData, responseHeaders) = await DownloadFileWithRetryAsync(endpoint, tempEncryptedFile, task, maxRetries: 3);
+                var (fileSize, responseHeaders) = await DownloadFileWithRetryAsync(endpoint, tempEncryptedFile, task, maxRetries: 3);
                 
-                if (fileData == null || fileData.Length == 0)
+                if (fileSize == 0)
                 {
                     throw new Exception("Failed to download file");
                 }
 
-                Log.Information("[DOWNLOAD] File downloaded: {Size} bytes", fileData.Length);
+                Log.Information("[DOWNLOAD] File downloaded: {Size} bytes", fileSize);
                 
                 Log.Information("[DOWNLOAD] Step 3: Extracting response metadata");
                 
@@ -444,7 +448,7 @@ namespace BrireVo.Client.Services
                 {
                     // Backend endpoint: POST /api/download/log/:modId
                     // Logs the successful download (no response data)
-                    var response = await _apiClient.PostAsync<object>($"/api/download/log/{task.ModId}", new { fileSize = fileData.Length });
+                    var response = await _apiClient.PostAsync<object>($"/api/download/log/{task.ModId}", new { fileSize });
                     
                     if (response.Success)
                     {
@@ -469,7 +473,7 @@ namespace BrireVo.Client.Services
                     ModId = task.ModId,
                     ModName = task.ModName,
                     FilePath = task.OutputFilePath,
-                    FileSize = fileData.Length,
+                    FileSize = fileSize,
                     Duration = task.EndTime.HasValue ? task.EndTime.Value - task.StartTime : TimeSpan.Zero
                 });
 
@@ -490,7 +494,7 @@ namespace BrireVo.Client.Services
             }
         }
 
-        private async Task<(byte[] fileData, Dictionary<string, string> headers)> DownloadFileWithRetryAsync(string endpoint, string tempFile, DownloadTask task, int maxRetries = 3)
+        private async Task<(long fileSize, Dictionary<string, string> headers)> DownloadFileWithRetryAsync(string endpoint, string tempFile, DownloadTask task, int maxRetries = 3)
         {
             // Retry mekanizması - her başarısız denemede tam dosyayı yeniden indir
             var headers = new Dictionary<string, string>();
@@ -675,11 +679,10 @@ namespace BrireVo.Client.Services
                             Log.Error("[DOWNLOAD] File does NOT exist after download! Path: {TempFile}", tempFile);
                         }
                         
-                        Log.Information("[DOWNLOAD] Reading file into memory from: {TempFile}", tempFile);
-                        var fileData = await System.IO.File.ReadAllBytesAsync(tempFile);
-                        Log.Information("[DOWNLOAD] Successfully read file. Size in memory: {FileSize} bytes", fileData.Length);
+                        var fileSize = new System.IO.FileInfo(tempFile).Length;
+                        Log.Information("[DOWNLOAD] Downloaded file size: {FileSize} bytes", fileSize);
 
-                        return (fileData, headers);
+                        return (fileSize, headers);
                     }
                 }
                 catch (HttpRequestException httpEx)
@@ -748,9 +751,9 @@ namespace BrireVo.Client.Services
                         }
                     }
                     
-                    if (attempt == maxRetries)
+                    if (attempt == maxRetries || ex is OperationCanceledException)
                     {
-                        throw; // Last attempt - throw exception
+                        throw; // Last attempt or cancelled by the user - throw exception
                     }
                     
                     // Wait before retry (linear backoff: 1s, 2s)

@@ -15,6 +15,10 @@ public class ResumableDownloadManager
     private readonly string _progressFilePath;
 
     private readonly ConcurrentDictionary<int, ResumableDownloadTask> _activeTasks;
+    /// <summary>
+    /// Serializes the read-modify-write of the progress file, which every mod's download shares.
+    /// </summary>
+    private readonly object _progressFileLock = new object();
 
     public event EventHandler<DownloadProgressEventArgs> OnDownloadProgress;
     public event EventHandler<DownloadCompletedEventArgs> OnDownloadCompleted;
@@ -88,7 +92,11 @@ public class ResumableDownloadManager
 
             // 创建或恢复下载任务
             ResumableDownloadTask downloadTask = CreateOrResumeTask(modId, downloadToken, metadata);
-            _activeTasks.TryAdd(modId, downloadTask);
+            if (!_activeTasks.TryAdd(modId, downloadTask))
+            {
+                Log.Warning("Mod {ModId} is already being downloaded", modId);
+                return false;
+            }
 
             // 异步下载所有分块
             _ = Task.Run(() => DownloadChunksAsync(downloadTask));
@@ -265,7 +273,7 @@ public class ResumableDownloadManager
                 }
 
                 // 每完成5个分块保存一次进度
-                if (task.CompletedChunks.Count % 5 == 0)
+                if (task.CompletedChunks.Count % 5 == 0 && task.Status != DownloadStatus.Cancelled)
                 {
                     // The count is read after each chunk is scheduled, so every time it is seen at
                     // 0, 5, 10 and so on the progress file is rewritten.
@@ -281,12 +289,20 @@ public class ResumableDownloadManager
             {
                 await CompleteDownloadAsync(task);
             }
-            else
+            // A cancelled download has already left the active map and the progress file.
+            else if (task.Status != DownloadStatus.Cancelled)
             {
                 Log.Error("Download incomplete: {Completed}/{Total} chunks", 
                     task.CompletedChunks.Count, task.TotalChunks);
                 task.Status = DownloadStatus.Failed;
                 SaveTaskProgress(task);
+                // Leaving the active map lets a later start resume from the saved progress.
+                _activeTasks.TryRemove(new KeyValuePair<int, ResumableDownloadTask>(task.ModId, task));
+                OnDownloadError?.Invoke(this, new DownloadErrorEventArgs
+                {
+                    ModId = task.ModId,
+                    Error = "Download incomplete"
+                });
             }
         }
         catch (Exception ex)
@@ -294,6 +310,7 @@ public class ResumableDownloadManager
             Log.Error(ex, "Download error for mod {ModId}", task.ModId);
             task.Status = DownloadStatus.Failed;
             SaveTaskProgress(task);
+            _activeTasks.TryRemove(new KeyValuePair<int, ResumableDownloadTask>(task.ModId, task));
             
             OnDownloadError?.Invoke(this, new DownloadErrorEventArgs
             {
@@ -343,7 +360,7 @@ public class ResumableDownloadManager
 
                 // ResponseHeadersRead lets the body stream to disk in 8 KB pieces instead of being
                 // buffered in memory first.
-                var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                 response.EnsureSuccessStatusCode();
 
                 // 获取分块大小
@@ -373,14 +390,14 @@ public class ResumableDownloadManager
                 string chunkFilePath = GetChunkFilePath(task.ModId, chunkIndex);
                 Directory.CreateDirectory(Path.GetDirectoryName(chunkFilePath));
 
-                // Append mode pairs with the Range offset sent above, so the file on disk must
-                // hold exactly DownloadedBytes bytes for a resumed request to line up with it;
-                // with no saved bytes the file is recreated, which also overwrites leftovers from
-                // an expired earlier download.
-                using (var fileStream = new FileStream(chunkFilePath, 
-                    chunkProgress.DownloadedBytes > 0 ? FileMode.Append : FileMode.Create, 
-                    FileAccess.Write))
+                // The file is cut to DownloadedBytes and written from there, so it lines up with
+                // the Range offset sent above even when bytes were written after the last saved
+                // progress; with no saved bytes it is emptied, which also drops leftovers from an
+                // expired earlier download.
+                using (var fileStream = new FileStream(chunkFilePath, FileMode.OpenOrCreate, FileAccess.Write))
                 {
+                    fileStream.SetLength(chunkProgress.DownloadedBytes);
+                    fileStream.Position = chunkProgress.DownloadedBytes;
                     using (var networkStream = await response.Content.ReadAsStreamAsync())
                     {
                         byte[] buffer = new byte[8192];
@@ -486,7 +503,7 @@ public class ResumableDownloadManager
         try
         {
             Log.Information("Completing download for mod {ModId}...", task.ModId);
-            task.Status = DownloadStatus.Paused;
+            task.Status = DownloadStatus.Downloading;
 
             // 合并所有分块
             string outputFilePath = Path.Combine(_downloadDirectory, $"mod_{task.ModId}.zip");
@@ -576,21 +593,24 @@ public class ResumableDownloadManager
         {
             // The progress file holds every mod's entry, so it is read back and only this mod's
             // entry is replaced before the whole file is rewritten.
-            var savedData = LoadAllProgress();
-            savedData[task.ModId] = new SavedDownloadProgress
+            lock (_progressFileLock)
             {
-                ModId = task.ModId,
-                DownloadToken = task.DownloadToken,
-                TokenExpiresAt = task.TokenExpiresAt,
-                TotalChunks = task.TotalChunks,
-                CompletedChunks = task.CompletedChunks.ToList(),
-                ChunkProgress = task.ChunkProgress.ToDictionary(kv => kv.Key, kv => kv.Value),
-                StartTime = task.StartTime,
-                LastSaved = DateTime.Now
-            };
+                var savedData = LoadAllProgress();
+                savedData[task.ModId] = new SavedDownloadProgress
+                {
+                    ModId = task.ModId,
+                    DownloadToken = task.DownloadToken,
+                    TokenExpiresAt = task.TokenExpiresAt,
+                    TotalChunks = task.TotalChunks,
+                    CompletedChunks = task.CompletedChunks.ToList(),
+                    ChunkProgress = task.ChunkProgress.ToDictionary(kv => kv.Key, kv => kv.Value),
+                    StartTime = task.StartTime,
+                    LastSaved = DateTime.Now
+                };
 
-            string json = JsonSerializer.Serialize(savedData, new JsonSerializerOptions { WriteIndented = true });
-            File.WriteAllText(_progressFilePath, json);
+                string json = JsonSerializer.Serialize(savedData, new JsonSerializerOptions { WriteIndented = true });
+                File.WriteAllText(_progressFilePath, json);
+            }
 
             Log.Debug("Saved progress for mod {ModId}: {Completed}/{Total} chunks", 
                 task.ModId, task.CompletedChunks.Count, task.TotalChunks);
@@ -706,12 +726,15 @@ public class ResumableDownloadManager
     {
         try
         {
-            var savedData = LoadAllProgress();
-            if (savedData.Remove(modId))
+            lock (_progressFileLock)
             {
-                string json = JsonSerializer.Serialize(savedData, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(_progressFilePath, json);
-                Log.Debug("Deleted progress for mod {ModId}", modId);
+                var savedData = LoadAllProgress();
+                if (savedData.Remove(modId))
+                {
+                    string json = JsonSerializer.Serialize(savedData, new JsonSerializerOptions { WriteIndented = true });
+                    File.WriteAllText(_progressFilePath, json);
+                    Log.Debug("Deleted progress for mod {ModId}", modId);
+                }
             }
         }
         catch (Exception ex)

@@ -46,6 +46,12 @@ public class FileJobTests
         Assert.Equal(Path.Combine(target, "game", "bin", "server.exe"), await extractor.FindExecutableAsync(target, "other/bin/server.exe"));
         Assert.Null(await extractor.FindExecutableAsync(target, "missing.exe"));
         Assert.Equal(2, (await extractor.GetExecutablesAsync(target)).Count);
+
+        // Two folders hold a file of the command's name: the command's folder decides.
+        string twoServers = TestEnvironment.NewFolder();
+        Assert.True(await extractor.ExtractZipAsync(MakeZip(("game/bin/server.exe", "1"), ("game/tools/server.exe", "2")), twoServers));
+        Assert.Equal(Path.Combine(twoServers, "game", "bin", "server.exe"), await extractor.FindExecutableAsync(twoServers, "bin/server.exe"));
+        Assert.Equal(Path.Combine(twoServers, "game", "tools", "server.exe"), await extractor.FindExecutableAsync(twoServers, "tools/server.exe"));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json;
 using BrireVo.Client.Services;
 using BrireVo.Core.Models;
 using Xunit;
@@ -77,18 +78,55 @@ public class SessionAndLoggingTests : IClassFixture<BackendFixture>
         var user = await LoggedInUser.CreateAsync(_backend);
         string folder = TestEnvironment.NewFolder();
         using var httpClient = new HttpClient();
-        var manager = new ResumableDownloadManager(httpClient, _backend.Url, folder);
-        var completed = new TaskCompletionSource<DownloadCompletedEventArgs>();
-        manager.OnDownloadCompleted += (_, e) => completed.TrySetResult(e);
-        manager.OnDownloadError += (_, e) => completed.TrySetException(new Exception(e.Error));
-
-        Assert.True(await manager.StartDownloadAsync(1, user.ApiClient.GetAuthToken()));
-        DownloadCompletedEventArgs result = await completed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        DownloadCompletedEventArgs result = await DownloadAsync(new ResumableDownloadManager(httpClient, _backend.Url, folder));
 
         byte[] expected = _backend.Server.Store.GetZip("realistic-graphics");
         Assert.True(expected.Length > BackendStub.StubStore.ChunkSize);
         Assert.Equal(expected, File.ReadAllBytes(result.FilePath!));
         Assert.Equal(expected.Length, result.FileSize);
+
+        // The app closed mid-chunk: chunk 0 holds 100 bytes, the last saved progress says 64.
+        string resumed = TestEnvironment.NewFolder();
+        Directory.CreateDirectory(Path.Combine(resumed, "chunks_1"));
+        File.WriteAllBytes(Path.Combine(resumed, "chunks_1", "chunk_0.dat"), expected[..100]);
+        var saved = new Dictionary<int, object>
+        {
+            [1] = new
+            {
+                ModId = 1,
+                DownloadToken = "expired",
+                TokenExpiresAt = DateTime.Now.AddHours(1),
+                TotalChunks = (expected.Length + BackendStub.StubStore.ChunkSize - 1) / BackendStub.StubStore.ChunkSize,
+                CompletedChunks = Array.Empty<int>(),
+                ChunkProgress = new Dictionary<int, object> { [0] = new { ChunkIndex = 0, DownloadedBytes = 64 } },
+                StartTime = DateTime.Now
+            }
+        };
+        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrireVo", "download_progress.json"), JsonSerializer.Serialize(saved));
+        Assert.Equal(expected, File.ReadAllBytes((await DownloadAsync(new ResumableDownloadManager(httpClient, _backend.Url, resumed))).FilePath!));
+
+        // The connection drops for every chunk until the download fails; starting it again works.
+        var dropping = new DroppingChunksHandler();
+        using var droppingClient = new HttpClient(dropping);
+        var retried = new ResumableDownloadManager(droppingClient, _backend.Url, TestEnvironment.NewFolder());
+        var failed = new TaskCompletionSource<DownloadErrorEventArgs>();
+        retried.OnDownloadError += (_, e) => failed.TrySetResult(e);
+        Assert.True(await retried.StartDownloadAsync(1, user.ApiClient.GetAuthToken()));
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        // Three chunks run at once and each is tried five times; the last tries may end after the error.
+        while (dropping.Dropped < 15)
+            await Task.Delay(100);
+        dropping.Drop = false;
+        Assert.Equal(expected, File.ReadAllBytes((await DownloadAsync(retried)).FilePath!));
+
+        async Task<DownloadCompletedEventArgs> DownloadAsync(ResumableDownloadManager downloads)
+        {
+            var done = new TaskCompletionSource<DownloadCompletedEventArgs>();
+            downloads.OnDownloadCompleted += (_, e) => done.TrySetResult(e);
+            downloads.OnDownloadError += (_, e) => done.TrySetException(new Exception(e.Error));
+            Assert.True(await downloads.StartDownloadAsync(1, user.ApiClient.GetAuthToken()));
+            return await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
     }
 
     [Fact]
@@ -133,6 +171,30 @@ public class SessionAndLoggingTests : IClassFixture<BackendFixture>
         Assert.Equal(2, completed.Count);
         Assert.Equal(999, errors.Single().ModId);
         Assert.Empty(manager.GetActiveDownloads());
+    }
+
+    /// <summary>
+    /// Fails every chunk request as a dropped connection would, while Drop is set.
+    /// </summary>
+    private sealed class DroppingChunksHandler : DelegatingHandler
+    {
+        private int _dropped;
+
+        public DroppingChunksHandler() : base(new HttpClientHandler()) { }
+
+        public volatile bool Drop = true;
+
+        public int Dropped => Volatile.Read(ref _dropped);
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (Drop && request.RequestUri!.AbsolutePath.Contains("/chunks/"))
+            {
+                Interlocked.Increment(ref _dropped);
+                throw new HttpRequestException("Connection reset");
+            }
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 
     private sealed class StubSessionProbe

@@ -1,3 +1,8 @@
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Serilog;
+
 namespace BrireVo.Security.CertificatePinning
 {
     /// <summary>
@@ -23,6 +28,26 @@ namespace BrireVo.Security.CertificatePinning
         {
             _pinnedCertificates = pinnedCertificates;
             _strictMode = strictMode;
+        }
+
+        /// <summary>
+        /// The handler's certificate callback. The system's chain and host checks must pass; when
+        /// pins are configured, the server certificate's SHA-256 must be one of them, and outside
+        /// strict mode a mismatch is only logged.
+        /// </summary>
+        public bool ValidateCertificate(HttpRequestMessage request, X509Certificate2? certificate, X509Chain? chain, SslPolicyErrors errors)
+        {
+            if (errors != SslPolicyErrors.None || certificate == null)
+                return false;
+            if (_pinnedCertificates.Count == 0)
+                return true;
+
+            string hash = Convert.ToHexString(SHA256.HashData(certificate.RawData));
+            if (_pinnedCertificates.Contains(hash, StringComparer.OrdinalIgnoreCase))
+                return true;
+
+            Log.Warning("Certificate of {Host} matches no pin (Strict Mode: {StrictMode})", request.RequestUri?.Host, _strictMode);
+            return !_strictMode;
         }
     }
 }
