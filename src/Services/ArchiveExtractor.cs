@@ -48,7 +48,7 @@ public class ArchiveExtractor
     /// <summary>
     /// Resolve a ZIP entry name to a full path inside the extraction folder
     /// </summary>
-    private static string GetEntryDestinationPath(string baseFullPath, string entryName)
+    internal static string GetEntryDestinationPath(string baseFullPath, string entryName)
     {
         // GetFullPath collapses "." and ".." segments, so an entry such as "../x.txt" resolves
         // above the base and fails the prefix test below.

@@ -265,11 +265,12 @@ namespace BrireVo.Client.Services
                             {
                                 var parts = line.Split('|');
                                 // Lines with fewer than three fields or a non-numeric id are
-                                // skipped without a warning. Fields past the third are ignored.
+                                // skipped without a warning. A path holds no '|', so the last
+                                // field is the path and a '|' in the mod name stays in the name.
                                 if (parts.Length >= 3 && int.TryParse(parts[0], out int modId))
                                 {
-                                    string modName = parts[1];
-                                    string filePath = parts[2];
+                                    string modName = string.Join("|", parts[1..^1]);
+                                    string filePath = parts[^1];
 
                                     _trackedFiles.Add((modId, modName, filePath));
                                     Log.Information("[CLEANUP]   Loaded: {FilePath}", filePath);

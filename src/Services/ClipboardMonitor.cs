@@ -114,7 +114,10 @@ namespace BrireVo.Client.Services
         /// </summary>
         public void RemoveProtectedFile(string file)
         {
-            _protectedFiles.Remove(file);
+            lock (_protectedFiles)
+            {
+                _protectedFiles.Remove(file);
+            }
         }
 
         /// <summary>

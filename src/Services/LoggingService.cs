@@ -19,6 +19,10 @@ public class LoggingService : IDisposable
     private readonly string _localLogPath;
     private readonly bool _debugMode;
     private readonly ConcurrentQueue<LogEntry> _logQueue;
+    /// <summary>
+    /// One append at a time, so lines from parallel callers do not collide on the open file.
+    /// </summary>
+    private readonly object _localLogLock = new object();
     private readonly CancellationTokenSource _cancellationTokenSource;
     private Task? _syncTask;
 
@@ -164,7 +168,10 @@ public class LoggingService : IDisposable
 
             // The file is opened and closed for each line; a failed write is only reported to
             // Serilog, and the entry is still queued.
-            File.AppendAllText(_localLogPath, logLine);
+            lock (_localLogLock)
+            {
+                File.AppendAllText(_localLogPath, logLine);
+            }
         }
         catch (Exception ex)
         {

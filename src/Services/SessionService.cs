@@ -23,6 +23,10 @@ namespace BrireVo.Client.Services
         /// and a stop with no timer does nothing.
         /// </summary>
         private bool _isHeartbeatActive = false;
+        /// <summary>
+        /// Lets only one of several overlapping ticks end the heartbeat it was sent for.
+        /// </summary>
+        private readonly object _expiryLock = new object();
 
         /// <summary>
         /// Event fired when session heartbeat fails (session expired or invalid)
@@ -177,6 +181,7 @@ namespace BrireVo.Client.Services
         /// </summary>
         private async Task SendHeartbeat()
         {
+            var timer = _heartbeatTimer;
             try
             {
                 Log.Verbose("Sending heartbeat to server...");
@@ -199,9 +204,15 @@ namespace BrireVo.Client.Services
                     {
                         Log.Error("Session expired or invalid (StatusCode: {StatusCode}). Stopping heartbeat and notifying application.", response?.StatusCode);
                         // The timer is stopped before the event is raised, so handlers see the
-                        // heartbeat as stopped and may call StartHeartbeat again. The event fires
-                        // on the timer thread, so WPF handlers must marshal to the UI thread.
-                        StopHeartbeat();
+                        // heartbeat as stopped and may call StartHeartbeat again. A tick whose
+                        // heartbeat was already stopped (or restarted) does nothing. The event
+                        // fires on the timer thread, so WPF handlers must marshal to the UI thread.
+                        lock (_expiryLock)
+                        {
+                            if (timer == null || timer != _heartbeatTimer)
+                                return;
+                            StopHeartbeat();
+                        }
                         OnSessionExpired?.Invoke(this, EventArgs.Empty);
                     }
                 }

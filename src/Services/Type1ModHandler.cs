@@ -22,6 +22,10 @@ namespace BrireVo.Client.Services
         private int _currentModId;
         private string? _modName;
         private Dictionary<int, List<string>> _allModFiles; // ✅ Multi-mod support: her mod için dosya listesi
+        /// <summary>
+        /// Suffix of the copy kept of a game file that a mod file replaces; Cleanup puts it back.
+        /// </summary>
+        private const string OriginalFileSuffix = ".brirevo-original";
 
         public event EventHandler<ModReadyEventArgs>? OnModReady;
         public event EventHandler<ModCleanupEventArgs>? OnModCleanedUp;
@@ -61,17 +65,21 @@ namespace BrireVo.Client.Services
                 {
                     using (var archive = ZipFile.OpenRead(zipFilePath))
                     {
+                        // An entry that resolves outside the target folder stops the extraction.
+                        var baseFullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetDirectory)) + Path.DirectorySeparatorChar;
                         foreach (var entry in archive.Entries)
                         {
                             if (!string.IsNullOrEmpty(entry.Name)) // Dosya (klasör değil)
                             {
-                                var destinationPath = Path.Combine(targetDirectory, entry.FullName);
+                                var destinationPath = ArchiveExtractor.GetEntryDestinationPath(baseFullPath, entry.FullName);
                                 var destinationDir = Path.GetDirectoryName(destinationPath);
 
                                 if (!string.IsNullOrEmpty(destinationDir) && !Directory.Exists(destinationDir))
                                 {
                                     Directory.CreateDirectory(destinationDir);
                                 }
+
+                                BackupOriginalFile(destinationPath);
 
                                 // Dosyayı extract et (retry logic with proper file handling)
                                 bool extracted = false;
@@ -162,7 +170,7 @@ namespace BrireVo.Client.Services
                 _currentModId = modId;
                 _modName = modName;
                 _gameDirectory = targetDirectory;
-                _extractedFiles.Clear();
+                var currentModFiles = new List<string>(); // Bu mod için dosya listesi
 
                 // Hedef dizin yoksa oluştur
                 if (!Directory.Exists(targetDirectory))
@@ -176,17 +184,21 @@ namespace BrireVo.Client.Services
                     using (var memoryStream = new MemoryStream(zipData))
                     using (var archive = new ZipArchive(memoryStream, ZipArchiveMode.Read))
                     {
+                        // An entry that resolves outside the target folder stops the extraction.
+                        var baseFullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetDirectory)) + Path.DirectorySeparatorChar;
                         foreach (var entry in archive.Entries)
                         {
                             if (!string.IsNullOrEmpty(entry.Name)) // Dosya (klasör değil)
                             {
-                                var destinationPath = Path.Combine(targetDirectory, entry.FullName);
+                                var destinationPath = ArchiveExtractor.GetEntryDestinationPath(baseFullPath, entry.FullName);
                                 var destinationDir = Path.GetDirectoryName(destinationPath);
 
                                 if (!string.IsNullOrEmpty(destinationDir) && !Directory.Exists(destinationDir))
                                 {
                                     Directory.CreateDirectory(destinationDir);
                                 }
+
+                                BackupOriginalFile(destinationPath);
 
                                 // Dosyayı extract et (retry logic with proper file handling)
                                 bool extracted = false;
@@ -207,6 +219,7 @@ namespace BrireVo.Client.Services
 
                                         entry.ExtractToFile(destinationPath, overwrite: true);
                                         extracted = true;
+                                        currentModFiles.Add(destinationPath);
                                         _extractedFiles.Add(destinationPath);
 
                                         if (attempt > 1)
@@ -244,13 +257,15 @@ namespace BrireVo.Client.Services
                     }
                 });
 
-                Log.Information("TYPE_1: {Count} dosya başarıyla çıkartıldı", _extractedFiles.Count);
+                _allModFiles[modId] = currentModFiles;
+
+                Log.Information("TYPE_1: {Count} dosya başarıyla çıkartıldı", currentModFiles.Count);
 
                 // Notify that mod is ready
                 OnModReady?.Invoke(this, new ModReadyEventArgs
                 {
                     ModName = modName,
-                    FileCount = _extractedFiles.Count
+                    FileCount = currentModFiles.Count
                 });
             }
             catch (Exception ex)
@@ -292,6 +307,7 @@ namespace BrireVo.Client.Services
                             var fileName = Path.GetFileName(sourceFile);
                             var destinationPath = Path.Combine(gameDirectory, fileName);
 
+                            BackupOriginalFile(destinationPath);
                             File.Copy(sourceFile, destinationPath, overwrite: true);
                             _extractedFiles.Add(destinationPath);
 
@@ -374,7 +390,8 @@ namespace BrireVo.Client.Services
             int deletedCount = 0;
             int failedCount = 0;
 
-            foreach (var file in _extractedFiles)
+            // A file written by several mods is listed once per write but deleted once.
+            foreach (var file in _extractedFiles.Distinct())
             {
                 bool deleted = false;
                 for (int attempt = 1; attempt <= 3 && !deleted; attempt++)
@@ -436,6 +453,20 @@ namespace BrireVo.Client.Services
                         }
                     }
                 }
+
+                // The game file that the mod replaced is put back.
+                if (deleted && File.Exists(file + OriginalFileSuffix))
+                {
+                    try
+                    {
+                        File.Move(file + OriginalFileSuffix, file);
+                        Log.Information("TYPE_1: Orijinal dosya geri yüklendi: {File}", file);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex, "TYPE_1: Orijinal dosya geri yüklenemedi: {File}", file);
+                    }
+                }
             }
 
             _extractedFiles.Clear();
@@ -446,6 +477,18 @@ namespace BrireVo.Client.Services
 
             OnModCleanedUp?.Invoke(this, new ModCleanupEventArgs { FilesDeleted = deletedCount });
             Log.Information("TYPE_1: Secure Cleanup tamamlandı - {Deleted} dosya silindi, {Failed} başarısız", deletedCount, failedCount);
+        }
+
+        /// <summary>
+        /// Keeps a copy of a game file that a mod file is about to replace. A file this handler
+        /// wrote itself, or one whose copy already exists, is not copied again.
+        /// </summary>
+        private void BackupOriginalFile(string destinationPath)
+        {
+            if (File.Exists(destinationPath) && !_extractedFiles.Contains(destinationPath) && !File.Exists(destinationPath + OriginalFileSuffix))
+            {
+                File.Copy(destinationPath, destinationPath + OriginalFileSuffix);
+            }
         }
 
         /// <summary>

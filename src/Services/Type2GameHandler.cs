@@ -450,7 +450,7 @@ namespace BrireVo.Client.Services
 
                             try
                             {
-                                var process = Process.GetProcessById(processId);
+                                using var process = Process.GetProcessById(processId);
                                 if (!process.HasExited)
                                 {
                                     process.Kill();
@@ -500,11 +500,13 @@ namespace BrireVo.Client.Services
                     {
                         try
                         {
-                            if (process.HasExited)
+                            // Only a server whose executable lies in the game folder, such as a
+                            // bundled runtime, can be ours; an inaccessible one throws into the
+                            // catch below and is skipped.
+                            if (process.HasExited || !(process.MainModule?.FileName ?? "").ToLowerInvariant().StartsWith(normalizedGameDir))
                                 continue;
 
-                            // Heuristic: the process directory cannot be checked here,
-                            // so recently started server processes are treated as ours
+                            // Heuristic: of those, recently started server processes are treated as ours
                             Log.Warning("[CLEANUP] Found potential server process: {ProcessName} (PID: {Pid})", 
                                 process.ProcessName, process.Id);
                             
@@ -514,7 +516,7 @@ namespace BrireVo.Client.Services
                                 var startTime = process.StartTime;
                                 var age = DateTime.Now - startTime;
                                 
-                                // Only the process name and start time are checked here. Example:
+                                // Beyond the folder, only the start time is checked here. Example:
                                 // a java process started 90 minutes ago (1.5 h) is killed, and one
                                 // started 130 minutes ago is left running. When StartTime cannot
                                 // be read for another user's process, the catch below skips it
@@ -571,7 +573,7 @@ namespace BrireVo.Client.Services
                 {
                     try
                     {
-                        var childProcess = Process.GetProcessById(childPid);
+                        using var childProcess = Process.GetProcessById(childPid);
                         if (!childProcess.HasExited)
                         {
                             Log.Warning("[CLEANUP] Killing child process: {Name} (PID: {Pid})", childProcess.ProcessName, childPid);
@@ -594,7 +596,7 @@ namespace BrireVo.Client.Services
                 // Kill parent last
                 try
                 {
-                    var parentProcess = Process.GetProcessById(parentPid);
+                    using var parentProcess = Process.GetProcessById(parentPid);
                     if (!parentProcess.HasExited)
                     {
                         Log.Warning("[CLEANUP] Killing parent process: {Name} (PID: {Pid})", parentProcess.ProcessName, parentPid);
@@ -786,6 +788,9 @@ namespace BrireVo.Client.Services
                 // Resetting all state here, even after an exception, lets the same handler run the
                 // next game. It also makes IsGameRunning false.
                 _gameDirectory = null;
+                if (_gameProcess != null)
+                    _gameProcess.Exited -= OnProcessExited;
+                _gameProcess?.Dispose();
                 _gameProcess = null;
                 _allGameDirectories.Clear();
                 _launchedProcessIds.Clear();

@@ -71,6 +71,8 @@ public class FileJobTests
     {
         string gameFolder = TestEnvironment.NewFolder();
         File.WriteAllText(Path.Combine(gameFolder, "game.exe"), "the game");
+        Directory.CreateDirectory(Path.Combine(gameFolder, "mods"));
+        File.WriteAllText(Path.Combine(gameFolder, "mods", "graphics.ini"), "the game's own");
         string zip = MakeZip(("mods/graphics.ini", "a"), ("mods/textures.ini", "b"));
         var handler = new Type1ModHandler(new GameSessionManager());
         int readyCount = 0, deletedCount = -1;
@@ -79,12 +81,16 @@ public class FileJobTests
 
         await handler.ExtractModToDirectoryAsync(1, "Graphics", zip, gameFolder);
         Assert.Equal(2, readyCount);
-        Assert.True(File.Exists(Path.Combine(gameFolder, "mods", "graphics.ini")));
+        Assert.Equal("a", File.ReadAllText(Path.Combine(gameFolder, "mods", "graphics.ini")));
 
         handler.Cleanup();
 
+        // The game file that the mod replaced is back; only the mod's own files are gone.
         Assert.Equal(2, deletedCount);
-        Assert.Equal(new[] { Path.Combine(gameFolder, "game.exe") }, Directory.GetFiles(gameFolder, "*", SearchOption.AllDirectories));
+        Assert.Equal(
+            new[] { Path.Combine(gameFolder, "game.exe"), Path.Combine(gameFolder, "mods", "graphics.ini") },
+            Directory.GetFiles(gameFolder, "*", SearchOption.AllDirectories).Order());
+        Assert.Equal("the game's own", File.ReadAllText(Path.Combine(gameFolder, "mods", "graphics.ini")));
     }
 
     [Fact]
@@ -98,12 +104,23 @@ public class FileJobTests
 
         Assert.Equal(2, handler.CopiedFilesCount);
         Assert.Equal("c", File.ReadAllText(Path.Combine(gameFolder, "b", "c.ini")));
+
+        // A second mod adds to the tracked files, and cleanup removes both mods' files.
+        await handler.ExtractModFromBytesAsync(3, "More", File.ReadAllBytes(MakeZip(("d.ini", "d"))), gameFolder);
+        Assert.Equal(3, handler.CopiedFilesCount);
+        handler.Cleanup();
+        Assert.Empty(Directory.GetFiles(gameFolder, "*", SearchOption.AllDirectories));
     }
 
     [Fact]
     public async Task Type2GameIsExtractedLaunchedAndCleanedUpOnExit()
     {
         string zip = MakeZip(("server/run.sh", "#!/bin/sh\nexit 0\n"), ("data.txt", "d"));
+        // A python program of the user's, started just now from a folder of its own.
+        string python = Path.Combine(TestEnvironment.NewFolder(), "python");
+        File.Copy("/bin/sleep", python);
+        File.SetUnixFileMode(python, Executable);
+        using Process unrelated = Process.Start(python, "60");
         var handler = new Type2GameHandler();
         var exited = new TaskCompletionSource<GameExitedEventArgs>();
         handler.OnGameExited += (_, e) => exited.TrySetResult(e);
@@ -118,6 +135,8 @@ public class FileJobTests
         GameExitedEventArgs args = await exited.Task.WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(0, args.ExitCode);
         Assert.False(Directory.Exists(gameDirectory));
+        Assert.False(unrelated.HasExited);
+        unrelated.Kill();
     }
 
     [Fact]
