@@ -138,8 +138,11 @@ namespace BrireVo.Client
                 Log.Information("Application initialized successfully");
 
                 // Runs before the login window exists. Any failure is logged as a warning and
-                // startup continues.
-                await CheckForUpdatesAsync();
+                // startup continues; a declined mandatory update ends startup here.
+                if (!await CheckForUpdatesAsync())
+                {
+                    return;
+                }
 
                 var authService = ServiceProvider.GetRequiredService<AuthService>();
                 var sessionService = ServiceProvider.GetRequiredService<SessionService>();
@@ -832,7 +835,10 @@ namespace BrireVo.Client
             return false;
         }
 
-        private static async Task CheckForUpdatesAsync()
+        /// <summary>
+        /// False when the user declined a mandatory update and the application is shutting down.
+        /// </summary>
+        private static async Task<bool> CheckForUpdatesAsync()
         {
             try
             {
@@ -846,6 +852,7 @@ namespace BrireVo.Client
                 {
                     Log.Information("Update available: {Version} (Mandatory: {Mandatory})", updateInfo.LatestVersion, updateInfo.IsMandatory);
 
+                    bool declined = false;
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
                         var updateWindow = new UpdateWindow(updateInfo, updateService);
@@ -861,6 +868,7 @@ namespace BrireVo.Client
                                     MessageBoxButton.OK,
                                     MessageBoxImage.Warning);
                                 Application.Current.Shutdown(0);
+                                declined = true;
                             }
                         }
                         else
@@ -869,7 +877,7 @@ namespace BrireVo.Client
                             updateWindow.Show();
                         }
                     });
-                    return;
+                    return !declined;
                 }
 
                 Log.Information("Application is up to date");
@@ -878,6 +886,8 @@ namespace BrireVo.Client
             {
                 Log.Warning(ex, "Update check failed - continuing with startup");
             }
+
+            return true;
         }
     }
 }

@@ -72,12 +72,18 @@ namespace BrireVo.Client.Views
                         await Dispatcher.InvokeAsync(() =>
                         {
                             // This runs on the UI thread at Background priority, after pending
-                            // input and rendering. Assigning Text replaces anything OnLogAdded
-                            // appended in the meantime.
+                            // input and rendering. Assigning Text replaces what OnLogAdded
+                            // appended in the meantime, so entries logged after the snapshot are
+                            // appended again.
                             try
                             {
                                 LogTextBox.Clear();
                                 LogTextBox.Text = content;
+                                var current = _debugLogCollector.GetAllLogs();
+                                foreach (var entry in current.Skip(current.LastIndexOf(logs[^1]) + 1))
+                                {
+                                    AppendLog(entry);
+                                }
                                 
                                 if (_autoScroll && LogTextBox.Text.Length > 0)
                                 {
@@ -211,7 +217,8 @@ namespace BrireVo.Client.Views
             try
             {
                 // This is called from the UI thread, so code after the await resumes there and may
-                // touch the controls. The box stays empty while the text is built.
+                // touch the controls. While the text is built the box holds only entries that
+                // OnLogAdded appends after the snapshot, and the snapshot goes in front of them.
                 StatusText.Text = "Loglar yükleniyor...";
                 LogTextBox.Clear();
 
@@ -229,7 +236,7 @@ namespace BrireVo.Client.Views
                     return sb.ToString();
                 });
 
-                LogTextBox.Text = textContent;
+                LogTextBox.Text = textContent + LogTextBox.Text;
 
                 if (_autoScroll && LogTextBox.Text.Length > 0)
                 {

@@ -113,7 +113,7 @@ namespace BrireVo.Client.Views
             GameDirectoryList.ItemsSource = null;
             GameDirectoryList.ItemsSource = _gameDirectories;
 
-            EmptyState.Visibility = Visibility.Collapsed;
+            EmptyState.Visibility = _gameDirectories.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void AddNewDirectory_Click(object sender, RoutedEventArgs e)

@@ -25,6 +25,12 @@ public partial class MainWindow : Window
     private Type1ModHandler? _type1ModHandler;
     private Type1GameWatcher? _type1GameWatcher;
     private Type3GameHandler _type3GameHandler;
+    /// <summary>
+    /// The exit handlers of the last launch; each launch replaces its handler so one exit ends
+    /// the game session once.
+    /// </summary>
+    private EventHandler<GameExitedEventArgs>? _type2ExitHandler;
+    private EventHandler<GameExitedEventArgs>? _type3ExitHandler;
     private CleanupManager? _cleanupManager;
     private ModSearchParams _currentSearchParams;
     private WinForms.NotifyIcon? _notifyIcon;
@@ -505,17 +511,17 @@ public partial class MainWindow : Window
             
             if (success)
             {
-                // Show message that system restart might be needed
+                // Show message that system restart might be needed; DownloadJavaInstaller has
+                // already asked whether to run the installer and started it on Yes.
                 var restartMessage = 
                     $"Java installer indirildi.\n\n" +
-                    $"Installer'ı şimdi çalıştırmak ister misiniz?\n\n" +
                     $"NOT: Installer tamamlandıktan sonra bu uygulamayı yeniden başlatmanız gerekebilir.";
                 
                 System.Windows.MessageBox.Show(
                     restartMessage,
                     "Java Installer",
-                    MessageBoxButton.YesNo,
-                    MessageBoxImage.Question);
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
                 
                 // Allow download to continue even if Java is being installed
                 // The game might work once installation completes
@@ -763,7 +769,8 @@ public partial class MainWindow : Window
                     if (playResult == MessageBoxResult.Yes)
                     {
                         TxtStatus.Text = $"{modDetails.Name} etkinleştiriliyor...";
-                        _type3GameHandler.OnGameExited += async (s, args) =>
+                        _type3GameHandler.OnGameExited -= _type3ExitHandler;
+                        _type3ExitHandler = async (s, args) =>
                         {
                             Log.Information("TYPE_3 game exited - Folder disabled for DRM");
                             try
@@ -786,6 +793,7 @@ public partial class MainWindow : Window
                                 TxtStatus.Text = "Oyun kapatıldı - Klasör devre dışı bırakıldı";
                             });
                         };
+                        _type3GameHandler.OnGameExited += _type3ExitHandler;
                         
                         // Enable game, then launch it
                         if (_type3GameHandler.EnableGame() && _type3GameHandler.LaunchGame())
@@ -1463,7 +1471,8 @@ public partial class MainWindow : Window
                     TxtStatus.Text = $"{e.ModName} başlatılıyor...";
                     
                     // Subscribe to game exit to cleanup when player closes the game
-                    _gameHandler.OnGameExited += async (s, args) =>
+                    _gameHandler.OnGameExited -= _type2ExitHandler;
+                    _type2ExitHandler = async (s, args) =>
                     {
                         Log.Information("TYPE_2 game exited - Cleanup completed");
                         
@@ -1489,6 +1498,7 @@ public partial class MainWindow : Window
                             TxtStatus.Text = "Oyun kapatıldı ve temizlendi";
                         });
                     };
+                    _gameHandler.OnGameExited += _type2ExitHandler;
                     
                     // Set game directory on handler
                     _gameHandler.SetGameDirectory(gameDirectory);
@@ -1565,7 +1575,8 @@ public partial class MainWindow : Window
                     // Launch the game
                     TxtStatus.Text = $"{e.ModName} başlatılıyor...";
                     
-                    _type3GameHandler.OnGameExited += async (s, args) =>
+                    _type3GameHandler.OnGameExited -= _type3ExitHandler;
+                    _type3ExitHandler = async (s, args) =>
                     {
                         Log.Information("TYPE_3 game exited - Folder disabled for DRM");
                         
@@ -1591,6 +1602,7 @@ public partial class MainWindow : Window
                             TxtStatus.Text = "Oyun kapatıldı - Klasör devre dışı bırakıldı";
                         });
                     };
+                    _type3GameHandler.OnGameExited += _type3ExitHandler;
                     
                     // Enable game before launching (game might be disabled from previous session)
                     if (!_type3GameHandler.EnableGame())
@@ -2259,6 +2271,8 @@ public partial class MainWindow : Window
         _downloadManager.OnDownloadProgress -= OnDownloadProgress;
         _downloadManager.OnDownloadCompleted -= OnDownloadCompleted;
         _downloadManager.OnDownloadError -= OnDownloadError;
+        _sessionService.OnSessionExpired -= OnSessionExpired;
+        _announcementTimer?.Stop();
 
         Log.Information("Main window closed");
         
