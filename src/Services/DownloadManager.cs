@@ -667,7 +667,7 @@ namespace BrireVo.Client.Services
                         
                         Log.Information("[DOWNLOAD] === DOWNLOAD WRITE DEBUG END ===");
                         
-                        Log.Information("[DOWNLOAD] Streams closed. Attempting to read file...");
+                        Log.Information("[DOWNLOAD] Streams closed. Checking downloaded file...");
                         
                         if (System.IO.File.Exists(tempFile))
                         {
