@@ -3,7 +3,7 @@ namespace BrireVo.Client.Services;
 using System;
 using System.Text.Json.Serialization;
 
-// ✅ CUSTOM CONVERTER: Handle null-safe deserialization of nullable DateTime
+// CUSTOM CONVERTER: Handle null-safe deserialization of nullable DateTime
 public class NullableDateTimeConverter : JsonConverter<DateTime?>
 {
     /// <summary>
@@ -62,7 +62,7 @@ public class NullableDateTimeConverter : JsonConverter<DateTime?>
     }
 }
 
-// ✅ CUSTOM CONVERTER: Handle null-safe deserialization of nullable long
+// CUSTOM CONVERTER: Handle null-safe deserialization of nullable long
 public class NullableLongConverter : JsonConverter<long?>
 {
     public override long? Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
@@ -114,7 +114,7 @@ public class NullableLongConverter : JsonConverter<long?>
     }
 }
 
-// ✅ GENERIC API RESPONSE (For data payloads)
+// GENERIC API RESPONSE (For data payloads)
 public class ApiResponse<T>
 {
     [JsonPropertyName("success")]

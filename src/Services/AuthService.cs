@@ -96,7 +96,7 @@ public class AuthService
             };
 
             Console.WriteLine($"[{timestamp}] Calling ApiClient.PostAsync(/api/auth/login)...");
-            // ✅ Send login request with hardware ID for validation
+            // Send login request with hardware ID for validation
             var response = await _apiClient.PostAsync<AuthResponseData>("/api/auth/login", request);
 
             var postTimestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
@@ -119,7 +119,7 @@ public class AuthService
 
             if (response.Success && response.Data != null)
             {
-                // ✅ Check if 2FA is required
+                // Check if 2FA is required
                 if (response.Data.Requires2FA)
                 {
                     // The 2FA result returns before any token is kept, so IsAuthenticated is
@@ -151,7 +151,7 @@ public class AuthService
                     SubscriptionEndDate = response.Data.SubscriptionEndDate
                 };
 
-                // ✅ SUBSCRIPTION VALIDATION: Check if user has active subscription
+                // SUBSCRIPTION VALIDATION: Check if user has active subscription
                 var subscriptionCheckTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                 Console.WriteLine($"[{subscriptionCheckTime}] === SUBSCRIPTION CHECK ===");
                 Console.WriteLine($"[{subscriptionCheckTime}] Response Data Type: {response.Data?.GetType().Name}");

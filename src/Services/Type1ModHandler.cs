@@ -21,7 +21,7 @@ namespace BrireVo.Client.Services
         private List<string> _extractedFiles;
         private int _currentModId;
         private string? _modName;
-        private Dictionary<int, List<string>> _allModFiles; // ✅ Multi-mod support: her mod için dosya listesi
+        private Dictionary<int, List<string>> _allModFiles; // Multi-mod support: her mod için dosya listesi
         /// <summary>
         /// Suffix of the copy kept of a game file that a mod file replaces; Cleanup puts it back.
         /// </summary>
@@ -35,7 +35,7 @@ namespace BrireVo.Client.Services
         {
             _sessionManager = sessionManager;
             _extractedFiles = new List<string>();
-            _allModFiles = new Dictionary<int, List<string>>(); // ✅ Her mod için ayrı dosya listesi
+            _allModFiles = new Dictionary<int, List<string>>(); // Her mod için ayrı dosya listesi
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace BrireVo.Client.Services
                 _modName = modName;
                 _gameDirectory = targetDirectory; // Hedef dizin kaydet
 
-                var currentModFiles = new List<string>(); // ✅ Bu mod için dosya listesi
+                var currentModFiles = new List<string>(); // Bu mod için dosya listesi
 
                 // Hedef dizin yoksa oluştur
                 if (!Directory.Exists(targetDirectory))
@@ -138,7 +138,7 @@ namespace BrireVo.Client.Services
                     }
                 });
 
-                // ✅ Mod listesine ekle
+                // Mod listesine ekle
                 _allModFiles[modId] = currentModFiles;
 
                 Log.Information("TYPE_1: {Count} dosya başarıyla çıkartıldı (Mod: {ModName}, ID: {ModId})", currentModFiles.Count, modName, modId);
@@ -470,7 +470,7 @@ namespace BrireVo.Client.Services
             }
 
             _extractedFiles.Clear();
-            _allModFiles.Clear(); // ✅ Multi-mod: Tüm mod dosya listelerini temizle
+            _allModFiles.Clear(); // Multi-mod: Tüm mod dosya listelerini temizle
             _currentModId = 0;
             _modName = null;
             _gameDirectory = null;
