@@ -195,9 +195,9 @@ namespace BrireVo.Client.Services
                 
                 // Download file directly to disk (no memory stream issues)
                 // Use %TEMP% for the temporary download
-                string tempEncryptedFile = Path.Combine(Path.GetTempPath(), $"mod_{task.ModId}.enc");
+                string tempDownloadFile = Path.Combine(Path.GetTempPath(), $"mod_{task.ModId}.enc");
                 string endpoint = $"/api/mods/{task.ModId}/download";
-                var (fileSize, responseHeaders) = await DownloadFileWithRetryAsync(endpoint, tempEncryptedFile, task, maxRetries: 3);
+                var (fileSize, responseHeaders) = await DownloadFileWithRetryAsync(endpoint, tempDownloadFile, task, maxRetries: 3);
                 
                 if (fileSize == 0)
                 {
@@ -218,7 +218,7 @@ namespace BrireVo.Client.Services
                 string fileExtension = ".zip";  // Default
                 try
                 {
-                    using (var fs = File.OpenRead(tempEncryptedFile))
+                    using (var fs = File.OpenRead(tempDownloadFile))
                     {
                         byte[] header = new byte[4];
                         fs.Read(header, 0, 4);
@@ -245,17 +245,17 @@ namespace BrireVo.Client.Services
                     Log.Warning(ex, "[DOWNLOAD] Could not detect file type, using .zip");
                 }
                 
-                string decryptedFile = Path.Combine(task.DownloadPath, $"{task.ModName}{fileExtension}");
-                Log.Information("[DOWNLOAD] Saving downloaded file directly to: {Path}", decryptedFile);
+                string savedFile = Path.Combine(task.DownloadPath, $"{task.ModName}{fileExtension}");
+                Log.Information("[DOWNLOAD] Saving downloaded file directly to: {Path}", savedFile);
 
-                File.Copy(tempEncryptedFile, decryptedFile, overwrite: true);
+                File.Copy(tempDownloadFile, savedFile, overwrite: true);
                 Log.Information("[DOWNLOAD] ✓ File saved successfully");
                 
                 Log.Information("[DOWNLOAD] Step 5: Validating file hash");
                 
                 if (!string.IsNullOrEmpty(fileHash))
                 {
-                    string calculatedHash = CalculateSHA256(decryptedFile);
+                    string calculatedHash = CalculateSHA256(savedFile);
                     
                     if (!calculatedHash.Equals(fileHash, StringComparison.OrdinalIgnoreCase))
                     {
@@ -276,11 +276,11 @@ namespace BrireVo.Client.Services
                     // TYPE_2: ZIP Archive - Extract to created directory
                     LogToAll($"[DOWNLOAD] TYPE_2 detected - extracting portable game...", DebugLogLevel.Info);
                     Log.Information("[DOWNLOAD] TYPE_2 detected - extracting portable game...");
-                    LogToAll($"[DOWNLOAD] Downloaded file: {decryptedFile}", DebugLogLevel.Info);
-                    LogToAll($"[DOWNLOAD] File exists: {File.Exists(decryptedFile)}", DebugLogLevel.Info);
-                    if (File.Exists(decryptedFile))
+                    LogToAll($"[DOWNLOAD] Downloaded file: {savedFile}", DebugLogLevel.Info);
+                    LogToAll($"[DOWNLOAD] File exists: {File.Exists(savedFile)}", DebugLogLevel.Info);
+                    if (File.Exists(savedFile))
                     {
-                        var fi = new FileInfo(decryptedFile);
+                        var fi = new FileInfo(savedFile);
                         LogToAll($"[DOWNLOAD] File size: {fi.Length} bytes", DebugLogLevel.Info);
                     }
 
@@ -288,7 +288,7 @@ namespace BrireVo.Client.Services
                     
                     // Validate ZIP file
                     LogToAll($"[DOWNLOAD] Validating ZIP file...", DebugLogLevel.Info);
-                    if (!await archiveExtractor.ValidateZipAsync(decryptedFile))
+                    if (!await archiveExtractor.ValidateZipAsync(savedFile))
                     {
                         LogToAll($"[DOWNLOAD] ❌ ZIP validation failed!", DebugLogLevel.Error);
                         throw new Exception("Downloaded file is not a valid ZIP archive");
@@ -311,7 +311,7 @@ namespace BrireVo.Client.Services
 
                     // Extract ZIP to directory
                     LogToAll($"[DOWNLOAD] Starting ZIP extraction...", DebugLogLevel.Info);
-                    if (!await archiveExtractor.ExtractZipAsync(decryptedFile, extractPath))
+                    if (!await archiveExtractor.ExtractZipAsync(savedFile, extractPath))
                     {
                         LogToAll($"[DOWNLOAD] ❌ ZIP extraction failed!", DebugLogLevel.Error);
                         throw new Exception("Failed to extract game archive");
@@ -365,7 +365,7 @@ namespace BrireVo.Client.Services
                     
                     // Validate ZIP file
                     LogToAll($"[DOWNLOAD] Validating ZIP file...", DebugLogLevel.Info);
-                    if (!await archiveExtractor.ValidateZipAsync(decryptedFile))
+                    if (!await archiveExtractor.ValidateZipAsync(savedFile))
                     {
                         LogToAll($"[DOWNLOAD] ❌ ZIP validation failed!", DebugLogLevel.Error);
                         throw new Exception("Downloaded file is not a valid ZIP archive");
@@ -381,7 +381,7 @@ namespace BrireVo.Client.Services
 
                     // Extract ZIP to C:\<GameName> (NO timestamp, simple directory)
                     LogToAll($"[DOWNLOAD] Starting ZIP extraction for TYPE_3...", DebugLogLevel.Info);
-                    if (!await archiveExtractor.ExtractZipAsync(decryptedFile, installPath))
+                    if (!await archiveExtractor.ExtractZipAsync(savedFile, installPath))
                     {
                         LogToAll($"[DOWNLOAD] ❌ ZIP extraction failed!", DebugLogLevel.Error);
                         throw new Exception("Failed to extract game archive");
@@ -415,27 +415,27 @@ namespace BrireVo.Client.Services
                 {
                     // TYPE_1: EXE/Setup - Just save file
                     Log.Information("[DOWNLOAD] TYPE_1 detected - tracking for cleanup on app close");
-                    task.OutputFilePath = decryptedFile;
+                    task.OutputFilePath = savedFile;
                     
                     // Track downloaded file for cleanup (TYPE_1 only)
-                    task.DownloadedFiles.Add(decryptedFile);
+                    task.DownloadedFiles.Add(savedFile);
                 }
 
                 Log.Information("[DOWNLOAD] Step 7: Cleaning up temporary files");
                 
                 // Always delete the temporary download; keep the saved file only for TYPE_1
-                if (System.IO.File.Exists(tempEncryptedFile))
+                if (System.IO.File.Exists(tempDownloadFile))
                 {
-                    File.Delete(tempEncryptedFile);
+                    File.Delete(tempDownloadFile);
                     Log.Information("[DOWNLOAD] ✓ Temporary encrypted file deleted");
                 }
                 
                 if (task.ModType == "TYPE_2" || task.ModType == "TYPE_3")
                 {
-                    // Delete the decrypted zip for TYPE_2 and TYPE_3 (files are extracted)
-                    if (System.IO.File.Exists(decryptedFile))
+                    // Delete the saved zip for TYPE_2 and TYPE_3 (files are extracted)
+                    if (System.IO.File.Exists(savedFile))
                     {
-                        File.Delete(decryptedFile);
+                        File.Delete(savedFile);
                         Log.Information("[DOWNLOAD] ✓ Temporary ZIP file deleted");
                     }
                 }

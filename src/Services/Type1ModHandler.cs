@@ -276,9 +276,9 @@ namespace BrireVo.Client.Services
         }
 
         /// <summary>
-        /// Decrypted dosyaları game directory'ye kopyala
+        /// Mod dosyalarını game directory'ye kopyala
         /// </summary>
-        public async Task CopyModFilesToGameDirectoryAsync(string gameDirectory, string gameName, string processName, List<string> decryptedFiles)
+        public async Task CopyModFilesToGameDirectoryAsync(string gameDirectory, string gameName, string processName, List<string> modFiles)
         {
             try
             {
@@ -294,7 +294,7 @@ namespace BrireVo.Client.Services
 
                 await Task.Run(() =>
                 {
-                    foreach (var sourceFile in decryptedFiles)
+                    foreach (var sourceFile in modFiles)
                     {
                         try
                         {
@@ -361,23 +361,23 @@ namespace BrireVo.Client.Services
         /// <summary>
         /// Mod verisini geçici dizine ZIP dosyası olarak kaydet
         /// </summary>
-        public Task<string> DownloadModToTempAsync(int modId, string modName, byte[] encryptedData)
+        public Task<string> DownloadModToTempAsync(int modId, string modName, byte[] zipData)
         {
             _currentModId = modId;
             _modName = modName;
 
-            var tempDir = Path.Combine(Path.GetTempPath(), "BrireVo", $"{modId}_{Guid.NewGuid():N}.zip");
-            var tempDirPath = Path.GetDirectoryName(tempDir);
+            var tempFilePath = Path.Combine(Path.GetTempPath(), "BrireVo", $"{modId}_{Guid.NewGuid():N}.zip");
+            var tempDir = Path.GetDirectoryName(tempFilePath);
 
-            if (!Directory.Exists(tempDirPath))
+            if (!Directory.Exists(tempDir))
             {
-                Directory.CreateDirectory(tempDirPath!);
+                Directory.CreateDirectory(tempDir!);
             }
 
-            File.WriteAllBytes(tempDir, encryptedData);
+            File.WriteAllBytes(tempFilePath, zipData);
 
-            Log.Information("TYPE_1: Geçici dosya oluşturuldu: {Path}", tempDir);
-            return Task.FromResult(tempDir);
+            Log.Information("TYPE_1: Geçici dosya oluşturuldu: {Path}", tempFilePath);
+            return Task.FromResult(tempFilePath);
         }
 
         /// <summary>
