@@ -36,9 +36,9 @@ public class NullableDateTimeConverter : JsonConverter<DateTime?>
 
             // Fallback to other common formats
             if (DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.RoundtripKind, out var result2))
+                System.Globalization.DateTimeStyles.RoundtripKind, out var parsed))
             {
-                return result2;
+                return parsed;
             }
 
             throw new System.Text.Json.JsonException($"Unable to convert \"{value}\" to DateTime?");

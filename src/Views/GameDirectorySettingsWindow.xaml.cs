@@ -310,7 +310,7 @@ namespace BrireVo.Client.Views
                         if (response?.Mods != null && response.Mods.Length > 0)
                         {
                             // Only TYPE_1 mods count, matched case-insensitively.
-                            var type_1Games = response.Mods
+                            var type1Games = response.Mods
                                 .Where(m => !string.IsNullOrEmpty(m.GameName) && 
                                            !string.IsNullOrEmpty(m.ModType) && 
                                            m.ModType.Equals("TYPE_1", StringComparison.OrdinalIgnoreCase))
@@ -318,12 +318,12 @@ namespace BrireVo.Client.Views
                                 .Distinct()
                                 .ToList();
                             
-                            foreach (var gameName in type_1Games)
+                            foreach (var gameName in type1Games)
                             {
                                 gameNames.Add(gameName);
                             }
                             
-                            Log.Information("Loaded {Count} TYPE_1 games from backend", type_1Games.Count);
+                            Log.Information("Loaded {Count} TYPE_1 games from backend", type1Games.Count);
                         }
                     }
                     catch (Exception apiEx)

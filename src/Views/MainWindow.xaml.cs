@@ -837,13 +837,13 @@ public partial class MainWindow : Window
                                $"Boyut: {modDetails.FileSizeMB:F2} MB\n" +
                                $"Tip: {modDetails.ModType}";
 
-            var result2 = System.Windows.MessageBox.Show(
+            var confirmResult = System.Windows.MessageBox.Show(
                 confirmMessage,
                 "İndirmeyi Onayla",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);
 
-            if (result2 == MessageBoxResult.Yes)
+            if (confirmResult == MessageBoxResult.Yes)
             {
                 _downloadedMods[modId] = modDetails;
                 
@@ -1821,9 +1821,9 @@ public partial class MainWindow : Window
             LoadingPercentText.Visibility = Visibility.Visible;
             LoadingProgress.Value = percent;
             
-            var downloadedMB = FormatBytes(downloadedBytes);
-            var totalMB = FormatBytes(totalBytes);
-            LoadingPercentText.Text = $"{percent:F1}% ({downloadedMB} / {totalMB})";
+            var downloadedText = FormatBytes(downloadedBytes);
+            var totalText = FormatBytes(totalBytes);
+            LoadingPercentText.Text = $"{percent:F1}% ({downloadedText} / {totalText})";
         });
     }
 
